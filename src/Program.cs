@@ -42,6 +42,7 @@ public class Program
                 | Microsoft.AspNetCore.HttpOverrides.ForwardedHeaders.XForwardedProto;
         });
 
+        builder.Services.AddControllers();
         builder.Services.Configure<ApiBehaviorOptions>(options =>
         {
             options.SuppressModelStateInvalidFilter = true;
@@ -62,7 +63,6 @@ public class Program
                 });
             };
         });
-        builder.Services.AddControllers();
         builder.Services.AddScoped<ValidateModelFilter>();
         var app = builder.Build();
 
