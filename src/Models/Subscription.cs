@@ -14,23 +14,6 @@ public class SubscriptionLicenseDto
     public Dictionary<string, string> CustomFields { get; set; } = [];
 }
 
-public class CreateSubscriptionRequest
-{
-    public Guid IdProduct { get; set; }
-    public SubscriptionLicenseDto? SubscriptionLicense { get; set; }
-
-    public Subscription ToEntity(Product product)
-    {
-        var license = SubscriptionLicense ?? new SubscriptionLicenseDto();
-        return new Subscription
-        {
-            IdProduct = product.Id,
-            ClientSeats = product.UsesClientSeats ? license.ClientSeats : null,
-            CustomFields = license.CustomFields
-        };
-    }
-}
-
 public class UpdateSubscriptionRequest
 {
     public SubscriptionLicenseDto? SubscriptionLicense { get; set; }
@@ -40,6 +23,18 @@ public class UpdateSubscriptionRequest
         var license = SubscriptionLicense ?? new SubscriptionLicenseDto();
         subscription.ClientSeats = product.UsesClientSeats ? license.ClientSeats : null;
         subscription.CustomFields = license.CustomFields;
+    }
+}
+
+public class CreateSubscriptionRequest : UpdateSubscriptionRequest
+{
+    public Guid IdProduct { get; set; }
+
+    public Subscription ToEntity(Product product)
+    {
+        var subscription = new Subscription { IdProduct = product.Id };
+        ApplyTo(subscription, product);
+        return subscription;
     }
 }
 
