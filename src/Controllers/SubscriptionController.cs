@@ -10,9 +10,9 @@ namespace ERPAPI.Controllers;
 [Route("api/subscription")]
 public class SubscriptionController : ControllerBase
 {
-    private readonly ILogger<UserController> _logger;
+    private readonly ILogger<SubscriptionController> _logger;
     
-    public SubscriptionController(ILogger<UserController> logger)
+    public SubscriptionController(ILogger<SubscriptionController> logger)
     {
         this._logger = logger;
     }
