@@ -72,8 +72,7 @@ public sealed class ProductHubLicensePolicyController : ControllerBase
             return r;
         }
 
-        var policyFields = body.ToPolicyFields(idProduct);
-        var saved = Program.DBAccess.ProductHubLicensePolicy.Save(policyFields);
+        var saved = Program.DBAccess.ProductHubLicensePolicy.Save(body.ToPolicyFields(idProduct));
         r.ResponseData = ProductHubLicensePolicyResponse.FromEntity(saved, product);
         r.Success = true;
         return r;
